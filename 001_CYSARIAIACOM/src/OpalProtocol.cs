@@ -489,6 +489,7 @@ namespace CYSARIA.IA.COM
                 || response.getUint8(4) != 0x08)
             {
                 Console.WriteLine("Locking SP lifecycle is not Manufactured-Inactive");
+                this.session.DeleteSession();
                 return 133;
             }
 
