@@ -25,6 +25,7 @@ namespace CYSARIA.IA.TCG.View
         {
             InitializeComponent();
             Cancel.Focus();
+            doProcess();
         }
 
         private void CancelProcess(Object source, ElapsedEventArgs e)
