@@ -144,9 +144,9 @@ namespace CYSARIA.IA.COM
             TSN = (UInt32)ReFormat.SWAP32(reply.getUint32(5));
             if (HostChallenge != null && this.initProtocol.isEprise())
             {
-                // The return code of authenticate is not checked here, so start returns 0 once the
-                // session numbers are stored.
-                this.authenticate(SignAuthority, HostChallenge);
+                // A refused authentication fails the start; the session numbers are already
+                // stored, so the caller's DeleteSession ends the open session.
+                return this.authenticate(SignAuthority, HostChallenge);
             }
             return 0;
         }
@@ -328,8 +328,9 @@ namespace CYSARIA.IA.COM
                 }
                 else
                 {
-                    cmd.addToken(OPAL_TOKEN.ENDNAME);
+                    cmd.addToken(Challenge);
                 }
+                cmd.addToken(OPAL_TOKEN.ENDNAME);
             }
             cmd.addToken(OPAL_TOKEN.ENDLIST);
             cmd.complete(true);

@@ -362,6 +362,7 @@ namespace CYSARIA.IA.COM
             errCode = this.session.start(Data.OPAL_UID.OPAL_ADMINSP_UID, oldpassword, Data.OPAL_UID.OPAL_SID_UID);
             if(errCode != 0)
             {
+                this.session.DeleteSession();
                 return errCode;
             }
 
@@ -956,6 +957,7 @@ namespace CYSARIA.IA.COM
             catch(System.IO.FileNotFoundException ex)
             {
                 Console.WriteLine("File Not Found Exception = " + ex.Message);
+                this.session.DeleteSession();
                 return 1;
                 
             }            
@@ -1025,8 +1027,8 @@ namespace CYSARIA.IA.COM
 
         /// <summary>
         /// Builds a 9-byte UID into userData: 0xa8, three zero bytes, byte 4 from uidorcpin (0
-        /// gives 0x09, 10 gives 0x0b), then bytes 5 to 8 from userid. Any other uidorcpin value
-        /// returns 131.
+        /// gives 0x09, 10 gives 0x0b), then bytes 5 to 8 from userid. Any other uidorcpin value, or a
+        /// userid that is neither a user nor an admin, returns 131.
         /// </summary>
         private int getAuth4User(string userid, int uidorcpin, ref byte[] userData)
         {            
@@ -1071,6 +1073,7 @@ namespace CYSARIA.IA.COM
             {
                 Console.WriteLine("Invalid Userid");               
                 userData = null;
+                return 131;
             }
 
             return 0;
@@ -1383,7 +1386,7 @@ namespace CYSARIA.IA.COM
         /// <summary>
         /// Reverts the Admin SP using either the SID authority and password or, when PSID is
         /// nonzero, the PSID authority with the password sent unhashed. expectAbort is set on the
-        /// session before Revert is sent.
+        /// session once Revert succeeds, since the drive then ends the session itself.
         /// </summary>
         public int revertTPer(string password, int PSID, int AdminSP)
         {
@@ -1419,14 +1422,15 @@ namespace CYSARIA.IA.COM
 
             
             cmd.complete(true);
-            this.session.expectAbort();
             errCode = this.session.sendCommand(cmd, response);
             if(errCode != 0)
             {
                 Console.WriteLine("sendCommand Failed !!");
+                this.session.DeleteSession();
                 return errCode;
             }
             Console.WriteLine("revertTper completed successfully");
+            this.session.expectAbort();
             this.session.DeleteSession();
 
             return 0;

@@ -9,6 +9,7 @@ using System.Text;
 using CYSARIA.IA.COM;
 using CYSARIA.IA.COM.Data;
 using CYSARIA.IA.COM.Interfaces;
+using CYSARIA.IA.COM.StandIn;
 using Xunit;
 
 namespace CYSARIA.IA.COM.Tests
@@ -26,6 +27,20 @@ namespace CYSARIA.IA.COM.Tests
             public int trustedSend(byte protocol, ushort comID, byte[] buffer) { return 0; }
             public int trustedReceive(byte protocol, ushort comID, byte[] buffer) { this.Reply.CopyTo(buffer, 0); return 0; }
             public int identify(OpalDiskInfo disk_info) { return 0; }
+        }
+
+        /// <summary>
+        /// Hands every call on to the drive stand-in and keeps the last command sent.
+        /// </summary>
+        class Recorder : IOpalBase
+        {
+            public OpalDrive Drive = new OpalDrive();
+            public DtaResponse Sent = new DtaResponse();
+            public bool init(string devicePath) { return true; }
+            public void CloseHandle() { }
+            public int trustedSend(byte protocol, ushort comID, byte[] buffer) { this.Sent.init(buffer); return this.Drive.trustedSend(protocol, comID, buffer); }
+            public int trustedReceive(byte protocol, ushort comID, byte[] buffer) { return this.Drive.trustedReceive(protocol, comID, buffer); }
+            public int identify(OpalDiskInfo disk_info) { return this.Drive.identify(disk_info); }
         }
 
         [Fact]
@@ -51,6 +66,29 @@ namespace CYSARIA.IA.COM.Tests
             Assert.Equal(131, t.opal.setLockingRange(1, 6, JobTests.Password));
             Assert.Equal(129, t.opal.setupLockingRange(0, 0, 100, JobTests.Password));
             Assert.True(t.drive.Ranges[1].ReadLocked);
+        }
+
+        [Fact]
+        public void EpriseStartSendsTheChallengeAndFailsWhenItIsRefused()
+        {
+            Recorder device = new Recorder();
+            InitProtocol init = new InitProtocol { info = new DiskInformation(), opalBase = device };
+            init.isAnySSC();
+            init.info.diskinfo.Enterprise = true;
+            // The stand-in has no Enterprise SSC, so it refuses the authentication after the session opens.
+            DtaSession session = new DtaSession(init);
+            Assert.Equal(0x87, session.start(OPAL_UID.OPAL_ADMINSP_UID, "abc", OPAL_UID.OPAL_SID_UID));
+            Assert.Equal("Challenge", device.Sent.getString(6));
+            Assert.Equal(34, device.Sent.getRawToken(7).Length);
+            Assert.Equal(OPAL_TOKEN.ENDNAME, device.Sent.tokenIs(8));
+            Assert.Equal(OPAL_TOKEN.ENDLIST, device.Sent.tokenIs(9));
+            session.DeleteSession();
+
+            session = new DtaSession(init);
+            session.dontHashPwd();
+            Assert.Equal(0x87, session.start(OPAL_UID.OPAL_ADMINSP_UID, "abc", OPAL_UID.OPAL_SID_UID));
+            Assert.Equal("abc", device.Sent.getString(7));
+            Assert.Equal(OPAL_TOKEN.ENDNAME, device.Sent.tokenIs(8));
         }
 
         [Fact]
