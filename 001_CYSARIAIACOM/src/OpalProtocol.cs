@@ -1187,7 +1187,7 @@ namespace CYSARIA.IA.COM
         /// session. For example, range 1, start 2048, length 409600 puts blocks 2048 through 411647
         /// in range 1, unlocked and with a new key.
         /// </summary>
-        public int setupLockingRange(int lockingrange, int start, int length, string password)
+        public int setupLockingRange(int lockingrange, Int64 start, Int64 length, string password)
         {
             int errCode = 0;
 
@@ -1227,7 +1227,7 @@ namespace CYSARIA.IA.COM
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken(Data.OPAL_TOKEN.RANGESTART);
-            // start and length are written as unsigned integers converted from the int parameters.
+            // start and length are written as unsigned integers converted from the Int64 parameters.
             cmd.addToken((ulong)start);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME

@@ -347,9 +347,11 @@ namespace CYSARIA.IA.TCG
 
                 // Index 2 is Set Admin Password, and the type combo is disabled, so on a system
                 // drive only the Admin1 password change can be run. WPF raises SelectionChanged
-                // only when the index actually changes.
+                // only when the index actually changes, so it is cleared first and the handler
+                // enables the password boxes again even when the index was already 2.
                 if (ddlInitialSetupType.Items.Count > 0)
                 {
+                    ddlInitialSetupType.SelectedIndex = -1;
                     ddlInitialSetupType.SelectedIndex = 2;
                 }
             }
@@ -827,6 +829,7 @@ namespace CYSARIA.IA.TCG
                 // An exception replaces the action text with its message, which is then shown
                 // below.
                 actionName = "Error Message : " + ex.Message;
+                opalBase.CloseHandle();
             }
             await Msg.Info(actionName, false);
         }
@@ -962,6 +965,7 @@ namespace CYSARIA.IA.TCG
             catch (Exception ex)
             {
                 actionNmae = "Error Message : " + ex.Message;
+                opalBase.CloseHandle();
             }
             await Msg.Info(actionNmae, false);
 
@@ -1059,6 +1063,7 @@ namespace CYSARIA.IA.TCG
             catch (Exception ex)
             {
                 actionNmae = "Error Message :" + ex.Message;
+                opalBase.CloseHandle();
             }
             // A message appears only on failure or exception; on success the ranges are shown
             // instead.
@@ -1122,6 +1127,7 @@ namespace CYSARIA.IA.TCG
             catch (Exception ex)
             {
                 actionNmae = "Error Message : " + ex.Message;
+                opalBase.CloseHandle();
             }
             if (!actionNmae.Trim().Equals(""))
             {
@@ -1182,6 +1188,7 @@ namespace CYSARIA.IA.TCG
             catch (Exception ex)
             {
                 actionNmae = "Error Message :" + ex.Message;
+                opalBase.CloseHandle();
             }
             if (!actionNmae.Trim().Equals(""))
             {
@@ -1238,6 +1245,7 @@ namespace CYSARIA.IA.TCG
             catch (Exception ex)
             {
                 actionNmae = "Error Message : " + ex.Message;
+                opalBase.CloseHandle();
             }
             await Msg.Info(actionNmae, false);
         }
@@ -1267,6 +1275,7 @@ namespace CYSARIA.IA.TCG
                 // diskpart while this thread waits for it.
                 p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
+                p.Dispose();
                 return true;
             }
             catch (Exception)
@@ -1282,7 +1291,7 @@ namespace CYSARIA.IA.TCG
             // for the same faults in the length; btnSetRange_Click reads values under 20 as start
             // errors.
             int lret = 0;
-            int Startvalue, Lengthvalue, status;
+            Int64 Startvalue, Lengthvalue, status;
             Int64 totalLBASize = 0;
             Int64 availLBASize = 0;
 
@@ -1290,9 +1299,9 @@ namespace CYSARIA.IA.TCG
             totalLBASize = Int64.Parse(txtLba.Text.Trim());
             try
             {
-                if (Int32.TryParse(txtRangeStart.Text, out status))
+                if (Int64.TryParse(txtRangeStart.Text, out status))
                 {
-                    Startvalue = Int32.Parse(txtRangeStart.Text.Trim());
+                    Startvalue = Int64.Parse(txtRangeStart.Text.Trim());
                     // availLBASize is the space left after the start; for example, a total of 1000
                     // and a start of 200 leave 800.
                     availLBASize = totalLBASize - Startvalue;
@@ -1309,12 +1318,12 @@ namespace CYSARIA.IA.TCG
                     return 10;
                 }
 
-                if (Int32.TryParse(txtRangeLength.Text, out status))
+                if (Int64.TryParse(txtRangeLength.Text, out status))
                 {
-                    Lengthvalue = Int32.Parse(txtRangeLength.Text.Trim());
-                    // The length must be positive and strictly less than the space left: with 800
-                    // left, 799 passes and 800 gives 21.
-                    if ((Lengthvalue <= 0) || (Lengthvalue >= availLBASize))
+                    Lengthvalue = Int64.Parse(txtRangeLength.Text.Trim());
+                    // The length must be positive and fit in the space left: with 800 left, 800
+                    // passes (the range ends at the last sector) and 801 gives 21.
+                    if ((Lengthvalue <= 0) || (Lengthvalue > availLBASize))
                     {
                         lret = 21;
                     }
@@ -1421,10 +1430,10 @@ namespace CYSARIA.IA.TCG
                 opalBase.init(symbolicName);
                 if (_lockingRangeType)
                 {
-                    // The boxes were already validated as Int32, so these parses succeed for the
+                    // The boxes were already validated as Int64, so these parses succeed for the
                     // same text.
-                    int StartRange = Int32.Parse(txtRangeStart.Text);
-                    int LengthSize = Int32.Parse(txtRangeLength.Text);
+                    Int64 StartRange = Int64.Parse(txtRangeStart.Text);
+                    Int64 LengthSize = Int64.Parse(txtRangeLength.Text);
                     // Range mode sets only the start and length; state mode sets the lock state of
                     // the chosen range.
                     LBAaction = execute.setupLockingRange(range, StartRange, LengthSize, initialpassword);
@@ -1467,6 +1476,7 @@ namespace CYSARIA.IA.TCG
             catch (Exception ex)
             {
                 actionNmae = "Error Message :" + ex.Message;
+                opalBase.CloseHandle();
             }
             if (!actionNmae.Trim().Equals(""))
             {
@@ -1535,11 +1545,13 @@ namespace CYSARIA.IA.TCG
                 initialpassword = txtAdminPassword.Text.Trim();
                 if (String.IsNullOrEmpty(initialpassword))
                 {
+                    LoadPbaUIControl(0);
                     return;
                 }
                 pbaImagePath = string.Format(@"{0}", txtPbaImage.Text.Trim());
                 if (String.IsNullOrEmpty(pbaImagePath))
                 {
+                    LoadPbaUIControl(0);
                     return;
                 }
                 // complete must be false before doProgress starts, or the polling thread would
@@ -1619,7 +1631,8 @@ namespace CYSARIA.IA.TCG
         {
             // Runs on the worker task. It opens the handle, writes the image with loadPBA, then
             // sets MBR enable and MBR done to true, each step only after a 0 from the previous
-            // one, storing the first nonzero code in pbaUploadStatus.
+            // one, storing the first nonzero code in pbaUploadStatus. An exception counts as
+            // failure 1, as loadPBA's own exceptions do.
             pbaUploadStatus = 0;
             try
             {
@@ -1637,9 +1650,9 @@ namespace CYSARIA.IA.TCG
             }
             catch (Exception e)
             {
-                // Exceptions are only logged, and pbaUploadStatus keeps whatever the last
-                // completed step wrote.
                 Console.WriteLine("Exception Message :" + e.Message);
+                pbaUploadStatus = 1;
+                opalBase.CloseHandle();
             }
         }
 
@@ -1687,6 +1700,7 @@ namespace CYSARIA.IA.TCG
             catch (Exception ex)
             {
                 actionNmae = "Error Message : " + ex.Message;
+                opalBase.CloseHandle();
             }
             await Msg.Info(actionNmae, false);
         }

@@ -139,7 +139,7 @@ namespace CYSARIA.IA.TCG.ViewModel
             await AboutInfo.ReleaseNote();
         }
 
-        private void Help()
+        private async void Help()
         {
             try
             {
@@ -149,9 +149,9 @@ namespace CYSARIA.IA.TCG.ViewModel
                 Process p = new Process();
                 p.StartInfo.FileName = path.LocalPath;
                 p.Start();
-                // Blocks the calling thread, the UI thread when run from the command, until the
-                // launched process exits.
-                p.WaitForExit();
+                // Waits for the launched process to exit on a pool thread, so the window stays
+                // responsive while the manual is open.
+                await System.Threading.Tasks.Task.Run(() => p.WaitForExit());
             }
             catch (Exception e)
             {
