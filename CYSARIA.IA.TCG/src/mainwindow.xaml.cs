@@ -865,8 +865,8 @@ namespace CYSARIA.IA.TCG
             // expected password, and the box is cleared so a password typed for one type is not
             // sent for another.
             int getIndex = ddlRevertType.SelectedIndex;
-            string actionNmae = getIndex.Equals((int)RevertType.ByPSID) ? "PSID" : (getIndex.Equals((int)RevertType.BySID) ? "SID" : "Admin1");
-            txtPsidPassword.ToolTip = "Please set " + actionNmae + " password";
+            string actionName = getIndex.Equals((int)RevertType.ByPSID) ? "PSID" : (getIndex.Equals((int)RevertType.BySID) ? "SID" : "Admin1");
+            txtPsidPassword.ToolTip = "Please set " + actionName + " password";
             txtPsidPassword.Password = "";
         }
 
@@ -881,10 +881,10 @@ namespace CYSARIA.IA.TCG
                 return;
             }
             int getIndex = ddlRevertType.SelectedIndex;
-            string actionNmae = getIndex.Equals((int)RevertType.ByPSID) ? "PSID" : (getIndex.Equals((int)RevertType.BySID) ? "SID" : "Admin1");
+            string actionName = getIndex.Equals((int)RevertType.ByPSID) ? "PSID" : (getIndex.Equals((int)RevertType.BySID) ? "SID" : "Admin1");
             if (String.IsNullOrEmpty(txtPsidPassword.Password))
             {
-                await Msg.Info("Please enter " + actionNmae + " password and try again.", false);
+                await Msg.Info("Please enter " + actionName + " password and try again.", false);
                 return;
             }
             // Each revert type shows its own warning, and nothing is sent without confirmation.
@@ -892,16 +892,16 @@ namespace CYSARIA.IA.TCG
             {
 
                 case (int)RevertType.ByPSID:
-                    actionNmae = "Caution! All data will be erased. ";
+                    actionName = "Caution! All data will be erased. ";
                     break;
                 case (int)RevertType.BySID:
-                    actionNmae = "Remove OPAL setting (Caution!! All data might be erase if lockingrange is enable) ";
+                    actionName = "Remove OPAL setting (Caution!! All data might be erase if lockingrange is enable) ";
                     break;
                 case (int)RevertType.ByATADisable:
-                    actionNmae = "Lockingrange will be disable and revert.";
+                    actionName = "Lockingrange will be disable and revert.";
                     break;
             }
-            if (!await Msg.Question(actionNmae, false))
+            if (!await Msg.Question(actionName, false))
             {
                 return;
             }
@@ -946,17 +946,17 @@ namespace CYSARIA.IA.TCG
                         }
                         break;
                 }
-                // The result name is chosen again from the index, because actionNmae currently
+                // The result name is chosen again from the index, because actionName currently
                 // holds the warning text.
-                actionNmae = (getIndex == (int)RevertType.ByPSID) ? "PSID Revert " : (getIndex == (int)RevertType.BySID) ? "Revert TPer " : "Revert No Erase ";
+                actionName = (getIndex == (int)RevertType.ByPSID) ? "PSID Revert " : (getIndex == (int)RevertType.BySID) ? "Revert TPer " : "Revert No Erase ";
                 if (lastRC == 0)
                 {
-                    actionNmae += "has completed successfully.";
+                    actionName += "has completed successfully.";
                 }
                 else
                 {
                     // For example, a call returning 1 gives "... NOT_AUTHORIZED. ( 1)".
-                    actionNmae += "has failed, status code NOT_AUTHORIZED. ( " + lastRC.ToString() + ")";
+                    actionName += "has failed, status code NOT_AUTHORIZED. ( " + lastRC.ToString() + ")";
                 }
                 // The password box is cleared whether the revert succeeded or failed.
                 txtPsidPassword.Password = "";
@@ -964,10 +964,10 @@ namespace CYSARIA.IA.TCG
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message : " + ex.Message;
+                actionName = "Error Message : " + ex.Message;
                 opalBase.CloseHandle();
             }
-            await Msg.Info(actionNmae, false);
+            await Msg.Info(actionName, false);
 
             // Only a successful SID revert triggers a diskpart rescan, so Windows re-reads the
             // drive's volumes.
@@ -977,7 +977,7 @@ namespace CYSARIA.IA.TCG
             }
         }
 
-        private void UnlockRange_Ccecked(object sender, RoutedEventArgs e)
+        private void UnlockRange_Checked(object sender, RoutedEventArgs e)
         {
             // Each radio handler clears lockingStatus and then stores its own Content text. The
             // three share the LockingStatus group, so the last checked one is what
@@ -994,7 +994,7 @@ namespace CYSARIA.IA.TCG
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void ReadOnlyRange_Ccecked(object sender, RoutedEventArgs e)
+        private void ReadOnlyRange_Checked(object sender, RoutedEventArgs e)
         {
             lockingStatus = "";
             if (rbReadOnly.IsChecked == true)
@@ -1008,7 +1008,7 @@ namespace CYSARIA.IA.TCG
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void LockRange_Ccecked(object sender, RoutedEventArgs e)
+        private void LockRange_Checked(object sender, RoutedEventArgs e)
         {
             lockingStatus = "";
             if (rbLock.IsChecked == true)
@@ -1028,11 +1028,11 @@ namespace CYSARIA.IA.TCG
             {
                 return;
             }
-            if (!await AlertrInfo.EnterPassword())
+            if (!await AlertInfo.EnterPassword())
             {
                 return;
             }
-            string actionNmae = "";
+            string actionName = "";
             try
             {
                 // get all LockingRange Information, not only one
@@ -1056,20 +1056,20 @@ namespace CYSARIA.IA.TCG
                 }
                 else
                 {
-                    actionNmae = "List Locking Range has failed, status code NOT_AUTHORIZED.";
+                    actionName = "List Locking Range has failed, status code NOT_AUTHORIZED.";
                 }
                 opalBase.CloseHandle();
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message :" + ex.Message;
+                actionName = "Error Message :" + ex.Message;
                 opalBase.CloseHandle();
             }
             // A message appears only on failure or exception; on success the ranges are shown
             // instead.
-            if (!actionNmae.Trim().Equals(""))
+            if (!actionName.Trim().Equals(""))
             {
-                await Msg.Info(actionNmae, false);
+                await Msg.Info(actionName, false);
             }
         }
 
@@ -1080,7 +1080,7 @@ namespace CYSARIA.IA.TCG
         /// <param name="e"></param>
         private async void btnRangeEnable_Click(object sender, RoutedEventArgs e)
         {
-            if (!await AlertrInfo.EnterPassword())
+            if (!await AlertInfo.EnterPassword())
             {
                 return;
             }
@@ -1102,7 +1102,7 @@ namespace CYSARIA.IA.TCG
             // The combo index is used as the range number: 0 is the global range and 1 to 8 are
             // the numbered ranges.
             int lockSelectIndex = ddlLockingRange.SelectedIndex;
-            string actionNmae = "";
+            string actionName = "";
             try
             {
 
@@ -1116,22 +1116,22 @@ namespace CYSARIA.IA.TCG
                 // Enable LockingRange
                 if (execute.enableLockingRange(lockSelectIndex, initialpassword) == 0)
                 {
-                    actionNmae = "Enable Locking Range has completed successfully.";
+                    actionName = "Enable Locking Range has completed successfully.";
                 }
                 else
                 {
-                    actionNmae = "Enable Locking Range has failed, status code NOT_AUTHORIZED.";
+                    actionName = "Enable Locking Range has failed, status code NOT_AUTHORIZED.";
                 }
                 opalBase.CloseHandle();
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message : " + ex.Message;
+                actionName = "Error Message : " + ex.Message;
                 opalBase.CloseHandle();
             }
-            if (!actionNmae.Trim().Equals(""))
+            if (!actionName.Trim().Equals(""))
             {
-                await Msg.Info(actionNmae, false);
+                await Msg.Info(actionName, false);
             }
         }
 
@@ -1142,7 +1142,7 @@ namespace CYSARIA.IA.TCG
         /// <param name="e"></param>
         private async void btnRangeDisable_Click(object sender, RoutedEventArgs e)
         {
-            if (!await AlertrInfo.EnterPassword())
+            if (!await AlertInfo.EnterPassword())
             {
                 return;
             }
@@ -1160,7 +1160,7 @@ namespace CYSARIA.IA.TCG
                 return;
             }
             int lockSelectIndex = ddlLockingRange.SelectedIndex;
-            string actionNmae = "";
+            string actionName = "";
             try
             {
                 initialpassword = txtAdminPassword.Text.Trim();
@@ -1177,28 +1177,28 @@ namespace CYSARIA.IA.TCG
                 // NOT_AUTHORIZED.
                 if (execute.disableLockingRange(lockSelectIndex, LBAaction, initialpassword) == 0)
                 {
-                    actionNmae = "Disable Locking Range has completed successfully.";
+                    actionName = "Disable Locking Range has completed successfully.";
                 }
                 else
                 {
-                    actionNmae = "Disable Locking Range has failed, status code NOT_AUTHORIZED";
+                    actionName = "Disable Locking Range has failed, status code NOT_AUTHORIZED";
                 }
                 opalBase.CloseHandle();
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message :" + ex.Message;
+                actionName = "Error Message :" + ex.Message;
                 opalBase.CloseHandle();
             }
-            if (!actionNmae.Trim().Equals(""))
+            if (!actionName.Trim().Equals(""))
             {
-                await Msg.Info(actionNmae, false);
+                await Msg.Info(actionName, false);
             }
         }
 
         private async void btnUsbUnlock_Click(object sender, RoutedEventArgs e)
         {
-            if (!await AlertrInfo.EnterPassword())
+            if (!await AlertInfo.EnterPassword())
             {
                 return;
             }
@@ -1212,7 +1212,7 @@ namespace CYSARIA.IA.TCG
                 return;
             }
 
-            string actionNmae = "";
+            string actionName = "";
             try
             {
                 int LBAaction = 0;
@@ -1232,22 +1232,22 @@ namespace CYSARIA.IA.TCG
                 }
                 if (LBAaction == 0)
                 {
-                    actionNmae = "USB Unlocked has completed sucessfully.";
+                    actionName = "USB Unlocked has completed sucessfully.";
                     // The rescan runs while the drive handle is still open, before CloseHandle.
                     MountDevice();
                 }
                 else
                 {
-                    actionNmae = "USB unlocked has FAILED.";
+                    actionName = "USB unlocked has FAILED.";
                 }
                 opalBase.CloseHandle();
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message : " + ex.Message;
+                actionName = "Error Message : " + ex.Message;
                 opalBase.CloseHandle();
             }
-            await Msg.Info(actionNmae, false);
+            await Msg.Info(actionName, false);
         }
 
         public bool MountDevice()
@@ -1352,7 +1352,7 @@ namespace CYSARIA.IA.TCG
             {
                 return;
             }
-            string actionNmae = "";
+            string actionName = "";
             // Set Locking Range by index & status ( Unlock , Read only , Lock ,...)
             // Get LockingRange type :   ture: Start-Length (range start and length mode) ,  false : Range Enable/ReadOnly  ( LR1 = 1 , LR2 = Read only 2 )
             bool _lockingRangeType = false;
@@ -1367,9 +1367,9 @@ namespace CYSARIA.IA.TCG
                 int val = validateLbaRange();
                 if (val != 0)
                 {
-                    actionNmae = (val < 20) ? "Start value error." : "Length value error.";
-                    actionNmae += "\rPlease check LBA Range Value.";
-                    await Msg.Info(actionNmae, false);
+                    actionName = (val < 20) ? "Start value error." : "Length value error.";
+                    actionName += "\rPlease check LBA Range Value.";
+                    await Msg.Info(actionName, false);
                     return;
                 }
                 _lockingRangeType = true;
@@ -1394,31 +1394,31 @@ namespace CYSARIA.IA.TCG
                     break;
             }
 
-            actionNmae = "";
-            if (!await AlertrInfo.EnterPassword())
+            actionName = "";
+            if (!await AlertInfo.EnterPassword())
             {
                 return;
             }
             if (_lockingRangeType)
             {
-                actionNmae = "LBA range will be set from " + txtRangeStart.Text.Trim() + " and length "
+                actionName = "LBA range will be set from " + txtRangeStart.Text.Trim() + " and length "
                                            + txtRangeLength.Text.Trim() + ", do you make sure to do it? ";
             }
             else
             {
                 // For example, Lock on Range 3 asks "Lock Select 3 Locking Range, do you make sure
                 // to do it?".
-                actionNmae = lockingStatus + " Select " + range.ToString() + " Locking Range, do you make sure to do it? ";
+                actionName = lockingStatus + " Select " + range.ToString() + " Locking Range, do you make sure to do it? ";
             }
 
-            if (!await Msg.Question(actionNmae, false))
+            if (!await Msg.Question(actionName, false))
             {
                 return;
             }
 
             try
             {
-                actionNmae = "";
+                actionName = "";
                 int LBAaction = 0;
 
                 initialpassword = txtAdminPassword.Text.Trim();
@@ -1446,12 +1446,12 @@ namespace CYSARIA.IA.TCG
                 {
                     if (_lockingRangeType)
                     {
-                        actionNmae = "Setup Locking Range ( LR : " + range.ToString()
+                        actionName = "Setup Locking Range ( LR : " + range.ToString()
                                                  + ",  Start = " + txtRangeStart.Text + ",  Length = " + txtRangeLength.Text + " ) has completed sucessfully.";
                     }
                     else
                     {
-                        actionNmae = "Set Locking Range ( LR : " + range.ToString() + ", " + lockingStatus + " ) has completed sucessfully.";
+                        actionName = "Set Locking Range ( LR : " + range.ToString() + ", " + lockingStatus + " ) has completed sucessfully.";
                     }
                     // The inputs are cleared only on success, so a failed attempt keeps them for a
                     // retry.
@@ -1464,23 +1464,23 @@ namespace CYSARIA.IA.TCG
                     // NOT_AUTHORIZED.
                     if (LBAaction == 7)
                     {
-                        actionNmae = "Set Locking Range has failed, status code NO_SESSIONS_AVAILABLE";
+                        actionName = "Set Locking Range has failed, status code NO_SESSIONS_AVAILABLE";
                     }
                     else
                     {
-                        actionNmae = "Set Locking Range has failed, status code NOT_AUTHORIZED";
+                        actionName = "Set Locking Range has failed, status code NOT_AUTHORIZED";
                     }
                 }
                 opalBase.CloseHandle();
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message :" + ex.Message;
+                actionName = "Error Message :" + ex.Message;
                 opalBase.CloseHandle();
             }
-            if (!actionNmae.Trim().Equals(""))
+            if (!actionName.Trim().Equals(""))
             {
-                await Msg.Info(actionNmae, false);
+                await Msg.Info(actionName, false);
             }
         }
 
@@ -1523,7 +1523,7 @@ namespace CYSARIA.IA.TCG
                 await Msg.Info("Load PBA has failed, status code NOT_AUTHORIZED. ( tperMaxPacket is null)", false);
                 return;
             }
-            if (!await AlertrInfo.EnterPassword())
+            if (!await AlertInfo.EnterPassword())
             {
                 return;
             }
@@ -1534,7 +1534,7 @@ namespace CYSARIA.IA.TCG
 
             // Init OpalBase symbolicname
             //    Upload PBA & set Lock & set Mbr enable
-            string actionNmae = "";
+            string actionName = "";
             pbaUploadStatus = 0;
             try
             {
@@ -1569,27 +1569,27 @@ namespace CYSARIA.IA.TCG
                 LoadPbaUIControl(0);
                 if (pbaUploadStatus.Equals(0))
                 {
-                    actionNmae = "Load PBA has completed sucessfully.";
+                    actionName = "Load PBA has completed sucessfully.";
                 }
                 else
                 {
-                    actionNmae = "Load PBA has failed, status code NOT_AUTHORIZED";
+                    actionName = "Load PBA has failed, status code NOT_AUTHORIZED";
                 }
 
                 txtPbaImage.Text = "";
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message : " + ex.Message;
+                actionName = "Error Message : " + ex.Message;
             }
-            await Msg.Info(actionNmae, false);
+            await Msg.Info(actionName, false);
 
             // A successful load is followed by a power-cycle reminder. Msg.Error is not awaited,
             // so the handler ends while the reminder is still shown.
             if (pbaUploadStatus.Equals(0))
             {
-                actionNmae = "Caution! Device has to power off/on to activate TCG feature.";
-                Msg.Error(actionNmae, false);
+                actionName = "Caution! Device has to power off/on to activate TCG feature.";
+                Msg.Error(actionName, false);
             }
         }
 
@@ -1658,7 +1658,7 @@ namespace CYSARIA.IA.TCG
 
         private async void btnPbaUnload_Click(object sender, RoutedEventArgs e)
         {
-            if (!await AlertrInfo.EnterPassword())
+            if (!await AlertInfo.EnterPassword())
             {
                 return;
             }
@@ -1673,7 +1673,7 @@ namespace CYSARIA.IA.TCG
             {
                 return;
             }
-            string actionNmae = "";
+            string actionName = "";
             // Range 0 is the global range; the result of its disable call is ignored, and only the
             // MBR enable result decides the message.
             int range = 0;
@@ -1689,20 +1689,20 @@ namespace CYSARIA.IA.TCG
                 execute.disableLockingRange(range, status, initialpassword);
                 if (execute.setMBREnable(false, initialpassword) == 0)
                 {
-                    actionNmae = "Disable PBA has completed sucessfully.";
+                    actionName = "Disable PBA has completed sucessfully.";
                 }
                 else
                 {
-                    actionNmae = "Disable PBA image has failed, status code NOT_AUTHORIZED";
+                    actionName = "Disable PBA image has failed, status code NOT_AUTHORIZED";
                 }
                 opalBase.CloseHandle();
             }
             catch (Exception ex)
             {
-                actionNmae = "Error Message : " + ex.Message;
+                actionName = "Error Message : " + ex.Message;
                 opalBase.CloseHandle();
             }
-            await Msg.Info(actionNmae, false);
+            await Msg.Info(actionName, false);
         }
 
         /// <summary>

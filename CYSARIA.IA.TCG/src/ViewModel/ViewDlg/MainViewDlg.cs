@@ -76,11 +76,11 @@ namespace CYSARIA.IA.TCG.ViewModel.ViewDlg
             try
             {
                 string methodOpened = string.Empty;
-                string methodColsed = string.Empty;
+                string methodClosed = string.Empty;
                 if (openedEventHandler != null)
                     methodOpened = openedEventHandler.Method.Name;
                 if (closingEventHandler != null)
-                    methodColsed = closingEventHandler.Method.Name;
+                    methodClosed = closingEventHandler.Method.Name;
 
                 // Window.ShowDialog runs a modal loop and returns only after the window closes, so
                 // the task returned below is already complete.

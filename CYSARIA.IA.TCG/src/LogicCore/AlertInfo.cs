@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace CYSARIA.IA.TCG.LogicCore
 {
-    public class AlertrInfo
+    public class AlertInfo
     {
         public static async Task<bool> EnterPassword()
         {
