@@ -230,11 +230,10 @@ namespace CYSARIA.IA.TCG
                 getProperties();
             }
 
-			IsSystemDrive = diskInfos[selectedIndex].IsSystemDrive ? true : false;
+			IsSystemDrive = diskInfos[selectedIndex].IsSystemDrive;
 			// For example, a supported Opal 2.0 system drive shows "TCG Opal 2.0 is supported
 			// (System Drive)", and an unsupported drive shows "TCG Opal is not supported".
-			string str = "TCG Opal " + (TcgSupported ? OPALVer + " is" : "is not") + " supported";
-			txtTcg.Text = str + (IsSystemDrive ? " (System Drive)" : "");
+			txtTcg.Text = "TCG Opal " + (TcgSupported ? OPALVer + " is" : "is not") + " supported" + (IsSystemDrive ? " (System Drive)" : "");
 
 			// This runs after the label is written, so a drive can be labelled as supported while
 			// all its Opal controls stay disabled.
@@ -314,20 +313,19 @@ namespace CYSARIA.IA.TCG
                 btnQuery.IsEnabled = false;
                 btnUsbUnlock.IsEnabled = false;
 
-                var disable_brush = DISABLE_BRUSH;
-                btnSetRange.Background = disable_brush;
-                btnRangeEnable.Background = disable_brush;
-                btnRangeDisable.Background = disable_brush;
+                btnSetRange.Background = DISABLE_BRUSH;
+                btnRangeEnable.Background = DISABLE_BRUSH;
+                btnRangeDisable.Background = DISABLE_BRUSH;
 
-                btnLoadPBA.Background = disable_brush;
-                btnPbaLoad.Background = disable_brush;
-                btnPbaUnload.Background = disable_brush;
+                btnLoadPBA.Background = DISABLE_BRUSH;
+                btnPbaLoad.Background = DISABLE_BRUSH;
+                btnPbaUnload.Background = DISABLE_BRUSH;
 
-                btnShowPsid.Background = disable_brush;
-                btnRevert.Background = disable_brush;
-                btnLKInfo.Background = disable_brush;
-                btnQuery.Background = disable_brush;
-                btnUsbUnlock.Background = disable_brush;
+                btnShowPsid.Background = DISABLE_BRUSH;
+                btnRevert.Background = DISABLE_BRUSH;
+                btnLKInfo.Background = DISABLE_BRUSH;
+                btnQuery.Background = DISABLE_BRUSH;
+                btnUsbUnlock.Background = DISABLE_BRUSH;
 
                 // These two are re-enabled after the blanket disable above, so their final state
                 // depends only on TcgSupported.
@@ -341,8 +339,8 @@ namespace CYSARIA.IA.TCG
                 }
                 else
                 {
-                    btnShowPwd.Background = disable_brush;
-                    btnInitialSetup.Background = disable_brush;
+                    btnShowPwd.Background = DISABLE_BRUSH;
+                    btnInitialSetup.Background = DISABLE_BRUSH;
                 }
 
                 // Index 2 is Set Admin Password, and the type combo is disabled, so on a system
@@ -394,43 +392,41 @@ namespace CYSARIA.IA.TCG
 
                 if (TcgSupported)
                 {
-                    var normal_brush = NORMAL_BRUSH;
-                    btnShowPwd.Background = normal_brush;
-                    btnInitialSetup.Background = normal_brush;
+                    btnShowPwd.Background = NORMAL_BRUSH;
+                    btnInitialSetup.Background = NORMAL_BRUSH;
 
-                    btnSetRange.Background = normal_brush;
-                    btnRangeEnable.Background = normal_brush;
-                    btnRangeDisable.Background = normal_brush;
+                    btnSetRange.Background = NORMAL_BRUSH;
+                    btnRangeEnable.Background = NORMAL_BRUSH;
+                    btnRangeDisable.Background = NORMAL_BRUSH;
 
-                    btnLoadPBA.Background = normal_brush;
-                    btnPbaLoad.Background = normal_brush;
-                    btnPbaUnload.Background = normal_brush;
+                    btnLoadPBA.Background = NORMAL_BRUSH;
+                    btnPbaLoad.Background = NORMAL_BRUSH;
+                    btnPbaUnload.Background = NORMAL_BRUSH;
 
-                    btnShowPsid.Background = normal_brush;
-                    btnRevert.Background = normal_brush;
-                    btnLKInfo.Background = normal_brush;
-                    btnQuery.Background = normal_brush;
-                    btnUsbUnlock.Background = normal_brush;
+                    btnShowPsid.Background = NORMAL_BRUSH;
+                    btnRevert.Background = NORMAL_BRUSH;
+                    btnLKInfo.Background = NORMAL_BRUSH;
+                    btnQuery.Background = NORMAL_BRUSH;
+                    btnUsbUnlock.Background = NORMAL_BRUSH;
                 }
                 else
                 {
-                    var disable_brush = DISABLE_BRUSH;
-                    btnShowPwd.Background = disable_brush;
-                    btnInitialSetup.Background = disable_brush;
+                    btnShowPwd.Background = DISABLE_BRUSH;
+                    btnInitialSetup.Background = DISABLE_BRUSH;
 
-                    btnSetRange.Background = disable_brush;
-                    btnRangeEnable.Background = disable_brush;
-                    btnRangeDisable.Background = disable_brush;
+                    btnSetRange.Background = DISABLE_BRUSH;
+                    btnRangeEnable.Background = DISABLE_BRUSH;
+                    btnRangeDisable.Background = DISABLE_BRUSH;
 
-                    btnLoadPBA.Background = disable_brush;
-                    btnPbaLoad.Background = disable_brush;
-                    btnPbaUnload.Background = disable_brush;
+                    btnLoadPBA.Background = DISABLE_BRUSH;
+                    btnPbaLoad.Background = DISABLE_BRUSH;
+                    btnPbaUnload.Background = DISABLE_BRUSH;
 
-                    btnShowPsid.Background = disable_brush;
-                    btnRevert.Background = disable_brush;
-                    btnLKInfo.Background = disable_brush;
-                    btnQuery.Background = disable_brush;
-                    btnUsbUnlock.Background = disable_brush;
+                    btnShowPsid.Background = DISABLE_BRUSH;
+                    btnRevert.Background = DISABLE_BRUSH;
+                    btnLKInfo.Background = DISABLE_BRUSH;
+                    btnQuery.Background = DISABLE_BRUSH;
+                    btnUsbUnlock.Background = DISABLE_BRUSH;
                 }
 
                 if (ddlInitialSetupType.Items.Count > 0)
@@ -447,14 +443,13 @@ namespace CYSARIA.IA.TCG
             {
                 if (PnpDevId.ToUpper().Contains("NVME") || PnpDevId.ToUpper().Contains("PROD_EC700G") || PnpDevId.ToUpper().Contains("PROD_SE760") || PnpDevId.ToUpper().Contains("REALTEK") || PnpDevId.ToUpper().Contains("JM583"))
                 {
-                    var disable_brush = DISABLE_BRUSH;
                     txtPbaImage.IsEnabled = false;
-                    btnLoadPBA.Background = disable_brush;
+                    btnLoadPBA.Background = DISABLE_BRUSH;
                     btnLoadPBA.IsEnabled = false;
                     btnPbaLoad.IsEnabled = false;
-                    btnPbaLoad.Background = disable_brush;
+                    btnPbaLoad.Background = DISABLE_BRUSH;
                     btnPbaUnload.IsEnabled = false;
-                    btnPbaUnload.Background = disable_brush;
+                    btnPbaUnload.Background = DISABLE_BRUSH;
                 }
             }
             // USB unlock is offered only for USB devices; on other buses it stays disabled even
@@ -1548,7 +1543,7 @@ namespace CYSARIA.IA.TCG
                     LoadPbaUIControl(0);
                     return;
                 }
-                pbaImagePath = string.Format(@"{0}", txtPbaImage.Text.Trim());
+                pbaImagePath = txtPbaImage.Text.Trim();
                 if (String.IsNullOrEmpty(pbaImagePath))
                 {
                     LoadPbaUIControl(0);
@@ -1606,7 +1601,7 @@ namespace CYSARIA.IA.TCG
                     while (!complete)
                     {
 
-                        this.Dispatcher.Invoke((Action)(() =>
+                        this.Dispatcher.Invoke(() =>
                         {
                             //Do UI related code here
                             count = (int)execute.uploadPercentage;
@@ -1615,7 +1610,7 @@ namespace CYSARIA.IA.TCG
                                 fileProgressBar.Value = count;
                                 txtTcgInfo.Text = "PBA image loading completed: " + count.ToString() + "%";
                             }
-                        }));
+                        });
                     }
                 }));
                 t.Start();

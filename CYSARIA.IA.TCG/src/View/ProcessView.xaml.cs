@@ -34,11 +34,11 @@ namespace CYSARIA.IA.TCG.View
             doProcess();
             if (Application.Current != null)
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     Cancel.Focus();
                     MaterialDesignThemes.Wpf.DialogHost.CloseDialogCommand.Execute(false, null);
-                }));
+                });
             }
         }
 
@@ -60,14 +60,14 @@ namespace CYSARIA.IA.TCG.View
             {
                 // Elapsed runs off the UI thread, so focus and the routed command must be invoked
                 // on the dispatcher; the null check skips this when no Application object exists.
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     // The routed command has a null target and starts from the focused element, so
                     // focusing Cancel first makes it bubble up to the enclosing DialogHost; false
                     // becomes the awaited dialog result.
                     Cancel.Focus();
                     MaterialDesignThemes.Wpf.DialogHost.CloseDialogCommand.Execute(false, null);
-                }));
+                });
             }
         }
 

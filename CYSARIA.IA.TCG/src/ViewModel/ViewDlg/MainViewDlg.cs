@@ -75,20 +75,12 @@ namespace CYSARIA.IA.TCG.ViewModel.ViewDlg
         {
             try
             {
-                string methodOpened = string.Empty;
-                string methodClosed = string.Empty;
-                if (openedEventHandler != null)
-                    methodOpened = openedEventHandler.Method.Name;
-                if (closingEventHandler != null)
-                    methodClosed = closingEventHandler.Method.Name;
-
                 // Window.ShowDialog runs a modal loop and returns only after the window closes, so
                 // the task returned below is already complete.
                 GetDialogWindow().ShowDialog();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string message = e.Message;
                 // A bare throw rethrows with the original stack trace.
                 throw;
             }

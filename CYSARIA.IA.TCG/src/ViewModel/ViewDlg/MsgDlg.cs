@@ -17,7 +17,7 @@ namespace CYSARIA.IA.TCG.ViewModel.ViewDlg
 
         public void BindDataContext<C, V>(C control, V viewModel) where C : UserControl where V : class, new()
         {
-            view = control as UserControl;
+            view = control;
             view.DataContext = viewModel;
         }
 
