@@ -140,8 +140,8 @@ namespace CYSARIA.IA.COM
             }
             // The session numbers sit in reply tokens 4 and 5 and are byte-swapped with SWAP32
             // before they are stored.
-            HSN = (UInt32)ReFormat.SWAP32(reply.getUint32(4));
-            TSN = (UInt32)ReFormat.SWAP32(reply.getUint32(5));
+            HSN = ReFormat.SWAP32(reply.getUint32(4));
+            TSN = ReFormat.SWAP32(reply.getUint32(5));
             if (HostChallenge != null && this.initProtocol.isEprise())
             {
                 // A refused authentication fails the start; the session numbers are already

@@ -93,27 +93,27 @@ namespace CYSARIA.IA.COM
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             // Each property is a STARTNAME, name string, value, ENDNAME group.
             cmd.addToken("MaxComPacketSize");
-            cmd.addToken((ulong)2048);
+            cmd.addToken(2048UL);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken("MaxPacketSize");
-            cmd.addToken((ulong)2028);
+            cmd.addToken(2028UL);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken("MaxIndTokenSize");
-            cmd.addToken((ulong)1992);
+            cmd.addToken(1992UL);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken("MaxPackets");
-            cmd.addToken((ulong)1);
+            cmd.addToken(1UL);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken("MaxSubpackets");
-            cmd.addToken((ulong)1);
+            cmd.addToken(1UL);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken("MaxMethods");
-            cmd.addToken((ulong)1);
+            cmd.addToken(1UL);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.ENDLIST);         // ENDLIST
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
@@ -137,8 +137,8 @@ namespace CYSARIA.IA.COM
                 // Walks the reply looking for STARTNAME groups whose first token is a byte-string
                 // name; the value sits two tokens after STARTNAME. For example, STARTNAME,
                 // "MaxComPacketSize", 65536, ENDNAME sets tperMaxPacket to 65536.
-                int num = resp.getTokenCount();
-                for (int i = 0; i < num; i++)
+                int tokenCount = resp.getTokenCount();
+                for (int i = 0; i < tokenCount; i++)
                 {
                     if (Data.OPAL_TOKEN.STARTNAME == resp.tokenIs(i))
                     {
@@ -281,7 +281,7 @@ namespace CYSARIA.IA.COM
             table[0] = 0xa8;
             for (int i = 0; i < 8; i++)
             {
-                table[i + 1] = Constants.OpalConstants.OPALUID[25, i];
+                table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_C_PIN_MSID, i];
             }
 
             // The start and end column are both 3, so a single column is returned.
@@ -371,7 +371,7 @@ namespace CYSARIA.IA.COM
             table[0] = 0xa8;
             for (int i = 0; i < 8; i++)
             {
-                table[i + 1] = Constants.OpalConstants.OPALUID[26, i];
+                table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_C_PIN_SID, i];
             }
 
             if(hashnewpwd)
@@ -459,7 +459,7 @@ namespace CYSARIA.IA.COM
 
             for (int i = 0; i < 8; i++)
             {
-                table[i + 1] = Constants.OpalConstants.OPALUID[3, i];
+                table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_LOCKINGSP_UID, i];
             }
 
             // cmd and response are created before the session, but getTable replaces response, so
@@ -486,7 +486,7 @@ namespace CYSARIA.IA.COM
             }
             // If either token holds any other value, the method returns 133, so Activate is sent
             // only after the check passes.
-            if (response.getUint8(3) != 0x06
+            if (response.getUint8(3) != (byte)Data.OPAL_TOKEN.LIFECYCLE
                 || response.getUint8(4) != 0x08)
             {
                 Console.WriteLine("Locking SP lifecycle is not Manufactured-Inactive");
@@ -533,7 +533,7 @@ namespace CYSARIA.IA.COM
             table[0] = 0xa8;
             for (int i = 0; i < 8; i++)
             {
-                table[i + 1] = Constants.OpalConstants.OPALUID[13, i];
+                table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_LOCKINGRANGE_GLOBAL, i];
             }
             // Range 0 uses the OPALUID row as it is. Any other range patches byte 6 and puts the
             // range number in byte 8, so range 2 gives table[6] = 0x03 and table[8] = 2.
@@ -641,7 +641,7 @@ namespace CYSARIA.IA.COM
             table[0] = 0xa8;
             for (int i = 0; i < 8; i++)
             {
-                table[i + 1] = Constants.OpalConstants.OPALUID[13, i];
+                table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_LOCKINGRANGE_GLOBAL, i];
             }
             // Uses the same range UID patch as configureLockingRange.
             if (lockingrange != 0)
@@ -871,10 +871,9 @@ namespace CYSARIA.IA.COM
             }
 
             // Make sure we have room for our header (can't send comPacketSize of actual buffer size)
-            length = (int)(length - Marshal.SizeOf(typeof(Data.OPALHeader)) - 50);
-            // curLength is the file offset already sent; bytesRead is set to the file's total
-            // length, not to a count returned by Read.
-            int curLength=0, bytesRead=0;
+            length = length - Marshal.SizeOf(typeof(Data.OPALHeader)) - 50;
+            // curLength is the file offset already sent; fileLength is the file's total length.
+            int curLength=0, fileLength=0;
             try
             {
                 using (System.IO.FileStream f = new System.IO.FileStream(filename,
@@ -883,29 +882,29 @@ namespace CYSARIA.IA.COM
                     // The whole file is buffered; each chunk is read into the buffer at its own
                     // offset and then copied out into an array sized to the chunk.
                     byte[] buffer = new byte[f.Length];//readall!
-                    bytesRead = (int)f.Length;                    
-                    while (bytesRead > 0 )
+                    fileLength = (int)f.Length;                    
+                    while (fileLength > 0 )
                     {
                         //Read 
-                        if (bytesRead == curLength)
+                        if (fileLength == curLength)
                         {
                             break;
                         }
                         // The final chunk shrinks to what remains: a 5000-byte file with length
                         // 1900 sends 1900, 1900 and 1200 bytes, and the loop ends when curLength
                         // reaches 5000.
-                        if ((bytesRead - curLength)<length)
+                        if ((fileLength - curLength)<length)
                         {
-                            length = bytesRead - curLength;
+                            length = fileLength - curLength;
                         }
-                        byte[] destinationArray = new byte[length];
+                        byte[] chunk = new byte[length];
 
                         // A read that returns zero bytes leaves the loop and continues to the
                         // normal completion path.
                         if (f.Read(buffer, curLength, length)==0)
                         { break; }
 
-                        System.Buffer.BlockCopy(buffer, curLength, destinationArray, 0, length);
+                        System.Buffer.BlockCopy(buffer, curLength, chunk, 0, length);
 
                         // The same DtaCommand is reset and rebuilt for each chunk.
                         cmd.reset(Data.OPAL_UID.OPAL_MBR, Data.OPAL_METHOD.SET);
@@ -923,13 +922,13 @@ namespace CYSARIA.IA.COM
                         // The data is preceded by a hand-built header: 0xe2, then the length as
                         // three big-endian bytes. A length of 1900 gives e2 00 07 6c.
                         byte[] lenByte = new byte[4];
-                        lenByte[0] = (byte)0xe2;//length:0xE2
+                        lenByte[0] = 0xe2;//length:0xE2
                         lenByte[1] = (byte)((length >> 16) & 0xff);
                         lenByte[2] = (byte)((length >> 8) & 0xff);
                         lenByte[3] = (byte)(length & 0xff);
 
                         cmd.addToken(lenByte);
-                        cmd.addToken(destinationArray);
+                        cmd.addToken(chunk);
                         cmd.addToken(Data.OPAL_TOKEN.ENDNAME);
                         // Close the set method
                         cmd.addToken(Data.OPAL_TOKEN.ENDLIST);
@@ -947,10 +946,10 @@ namespace CYSARIA.IA.COM
                         curLength += length;
 
                         // Integer percentage of bytes sent: after 1900 of 5000 bytes it is 38.
-                        uploadPercentage = (int)(((float)curLength / (float)bytesRead) * 100);
+                        uploadPercentage = (int)(((float)curLength / (float)fileLength) * 100);
                         printLoadPercentage = printLoadPercentage + "\r" + curLength  + 
-                            " of " + bytesRead +" "+ (int)((float)curLength / (float)bytesRead * 100) + "% "+",  blk=" + length;
-                        Console.WriteLine(curLength + " of " + bytesRead + " " + (int)((float)curLength / (float)bytesRead * 100) + "% " + ",  blk=" + length);
+                            " of " + fileLength +" "+ (int)((float)curLength / (float)fileLength * 100) + "% "+",  blk=" + length;
+                        Console.WriteLine(curLength + " of " + fileLength + " " + (int)((float)curLength / (float)fileLength * 100) + "% " + ",  blk=" + length);
                     }
                 }
             }
@@ -1092,7 +1091,7 @@ namespace CYSARIA.IA.COM
             table[0] = 0xa8;
             for (int i = 0; i < 8; i++)
             {
-                table[i + 1] = Constants.OpalConstants.OPALUID[13, i];
+                table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_LOCKINGRANGE_GLOBAL, i];
             }
 
             this.session = new DtaSession(initProtocol);   
@@ -1109,7 +1108,7 @@ namespace CYSARIA.IA.COM
             tableLR[0] = 0xa8;
             for (int i = 0; i < 8; i++)
             {
-                tableLR[i + 1] = Constants.OpalConstants.OPALUID[23, i];
+                tableLR[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_LOCKING_INFO, i];
             }
             errCode = this.getTable(tableLR, (int)Data.OPAL_TOKEN.MAXRANGES, (int)Data.OPAL_TOKEN.MAXRANGES);
             if (errCode != 0)
@@ -1133,11 +1132,11 @@ namespace CYSARIA.IA.COM
             printLockingRange = printLockingRange + "Locking Range Configuration for " + this.initProtocol.deviceName;
 
             // getUint32 reads the MAXRANGES value from token 4.
-            uint num = response.getUint32(4);
+            uint rangeCount = response.getUint32(4);
             // Adds one because range 0, the global range, is listed too; a reply of 8 lists ranges
             // 0 through 8.
-            num += 1;//range numbers:0--15
-            for (uint i = 0; i < num; i++)
+            rangeCount += 1;//range numbers:0--15
+            for (uint i = 0; i < rangeCount; i++)
             {
                 // Iteration 0 uses the global row unchanged. From iteration 1 on, table[8] carries
                 // the range number and table[6] has been set to 0x03 at the end of iteration 0,
@@ -1202,7 +1201,7 @@ namespace CYSARIA.IA.COM
             table[0] = 0xa8;
             for (int i = 0; i < 8; i++)
             {
-                table[i + 1] = Constants.OpalConstants.OPALUID[13, i];
+                table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_LOCKINGRANGE_GLOBAL, i];
             }
             // The range UID is always patched here, because range 0 was rejected above.
             table[6] = 0x03; 
@@ -1295,7 +1294,7 @@ namespace CYSARIA.IA.COM
                 table[0] = 0xa8;
                 for (int i = 0; i < 8; i++)
                 {
-                    table[i + 1] = Constants.OpalConstants.OPALUID[13, i];
+                    table[i + 1] = Constants.OpalConstants.OPALUID[(int)Data.OPAL_UID.OPAL_LOCKINGRANGE_GLOBAL, i];
                 }
                 if (lockingrange != 0)
                 {
@@ -1438,14 +1437,14 @@ namespace CYSARIA.IA.COM
 
         /// <summary>
         /// Sends RevertSP to the Locking SP as Admin1. When keep is nonzero, the parameter list
-        /// carries one named pair, with the 4-byte Admin1UID array as the name and OPAL_TRUE as the
-        /// value; when keep is 0, the list is empty.
+        /// carries one named pair, with the 4-byte keepGlobalRangeKey token as the name and OPAL_TRUE
+        /// as the value; when keep is 0, the list is empty.
         /// </summary>
         public int revertLockingSP(string password, uint keep)
         {
             int errCode = 0;
             // Passed as the raw name token when keep is nonzero.
-            byte[] Admin1UID = new byte[4] { 0x83, 0x06, 0x00, 0x00, };
+            byte[] keepGlobalRangeKey = new byte[4] { 0x83, 0x06, 0x00, 0x00, };
 
             this.session = new DtaSession(this.initProtocol);
             errCode = this.session.start(Data.OPAL_UID.OPAL_LOCKINGSP_UID, password, Data.OPAL_UID.OPAL_ADMIN1_UID);
@@ -1466,7 +1465,7 @@ namespace CYSARIA.IA.COM
             if (keep != 0)
             {
                 cmd.addToken(Data.OPAL_TOKEN.STARTNAME); // STARTNAME
-                cmd.addToken(Admin1UID);// Admin1UID
+                cmd.addToken(keepGlobalRangeKey);// KeepGlobalRangeKey
                 cmd.addToken(Data.OPAL_TOKEN.OPAL_TRUE); // True
                 cmd.addToken(Data.OPAL_TOKEN.ENDNAME); // ENDNAME
             }
