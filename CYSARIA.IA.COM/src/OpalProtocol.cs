@@ -86,9 +86,9 @@ namespace CYSARIA.IA.COM
 
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
-            // Host properties are sent as a named group: the OPAL_FALSE token is the name, and the
-            // list that follows holds the name/value pairs.
-            cmd.addToken(Data.OPAL_TOKEN.OPAL_FALSE);       // false
+            // Host properties are sent as a named group: HOSTPROPERTIES is the name, and the list
+            // that follows holds the name/value pairs.
+            cmd.addToken(Data.OPAL_TOKEN.HOSTPROPERTIES);
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             // Each property is a STARTNAME, name string, value, ENDNAME group.
@@ -315,9 +315,9 @@ namespace CYSARIA.IA.COM
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
-            // The column bounds go in as two named values: the OPAL_BOOLEAN_EXPR token names the
-            // start column and ENDCOLUMN names the end column.
-            cmd.addToken(Data.OPAL_TOKEN.OPAL_BOOLEAN_EXPR);
+            // The column bounds go in as two named values: STARTCOLUMN names the start column and
+            // ENDCOLUMN names the end column.
+            cmd.addToken(Data.OPAL_TOKEN.STARTCOLUMN);
             cmd.addToken((ulong)startcol);
             cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
@@ -339,9 +339,9 @@ namespace CYSARIA.IA.COM
 
         /// <summary>
         /// Authenticates to the Admin SP as SID with oldpassword, then writes newpassword into the
-        /// object whose UID is row 26 of OPALUID, under the column named by the OPAL_BOOLEAN_EXPR
-        /// token. hasholdpwd decides whether the session is told not to hash oldpassword;
-        /// hashnewpwd decides whether the new value is hashed or sent as a raw byte string.
+        /// PIN column of the object whose UID is row 26 of OPALUID. hasholdpwd decides whether the
+        /// session is told not to hash oldpassword; hashnewpwd decides whether the new value is hashed
+        /// or sent as a raw byte string.
         /// </summary>
         public int setSIDPassword(string oldpassword, string newpassword,
                                   bool hasholdpwd = false, bool hashnewpwd = false)
@@ -388,7 +388,7 @@ namespace CYSARIA.IA.COM
             }
 
             // setTable sends on the session started above and fills response.
-            errCode = this.setTable(table, Data.OPAL_TOKEN.OPAL_BOOLEAN_EXPR, hashPwd);
+            errCode = this.setTable(table, Data.OPAL_TOKEN.PIN, hashPwd);
             if(errCode !=0)
             {
                 Console.WriteLine("Unable to set new SID password");
@@ -414,8 +414,8 @@ namespace CYSARIA.IA.COM
             cmd.changeInvokingUid(table);
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
-            // The values list is wrapped in a name group keyed by the OPAL_TRUE token.
-            cmd.addToken(Data.OPAL_TOKEN.OPAL_TRUE);       // true
+            // The values list is wrapped in a name group keyed by VALUES.
+            cmd.addToken(Data.OPAL_TOKEN.VALUES);          // VALUES
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken(name);
@@ -560,7 +560,7 @@ namespace CYSARIA.IA.COM
             cmd.changeInvokingUid(table);
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
-            cmd.addToken(Data.OPAL_TOKEN.OPAL_TRUE);       // true
+            cmd.addToken(Data.OPAL_TOKEN.VALUES);          // VALUES
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken(Data.OPAL_TOKEN.READLOCKENABLED);
@@ -664,7 +664,7 @@ namespace CYSARIA.IA.COM
             cmd.changeInvokingUid(table);
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
-            cmd.addToken(Data.OPAL_TOKEN.OPAL_TRUE);       // true
+            cmd.addToken(Data.OPAL_TOKEN.VALUES);          // VALUES
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken(Data.OPAL_TOKEN.READLOCKED);
@@ -700,7 +700,7 @@ namespace CYSARIA.IA.COM
 
         /// <summary>
         /// Writes MBRDone as true or false in the MBR control object through setLockingSPvalue,
-        /// which opens and closes its own Admin1 session. The column is named by the ENDROW token.
+        /// which opens and closes its own Admin1 session.
         /// </summary>
         public int setMBRDone(bool mbrstate, string Admin1Password)
         {
@@ -708,7 +708,7 @@ namespace CYSARIA.IA.COM
 
             if (mbrstate)
             {
-                errCode = this.setLockingSPvalue(Data.OPAL_UID.OPAL_MBRCONTROL, Data.OPAL_TOKEN.ENDROW,
+                errCode = this.setLockingSPvalue(Data.OPAL_UID.OPAL_MBRCONTROL, Data.OPAL_TOKEN.MBRDONE,
                                                  Data.OPAL_TOKEN.OPAL_TRUE, Admin1Password, null);
                 if (errCode != 0)
                 {
@@ -721,7 +721,7 @@ namespace CYSARIA.IA.COM
             }
             else
             {
-                errCode = this.setLockingSPvalue(Data.OPAL_UID.OPAL_MBRCONTROL, Data.OPAL_TOKEN.ENDROW
+                errCode = this.setLockingSPvalue(Data.OPAL_UID.OPAL_MBRCONTROL, Data.OPAL_TOKEN.MBRDONE
                                                 , Data.OPAL_TOKEN.OPAL_FALSE, Admin1Password, null);
                 if (errCode != 0)
                 {
@@ -737,7 +737,7 @@ namespace CYSARIA.IA.COM
 
         /// <summary>
         /// Always writes MBRDone true first, even when mbrstate is false, then writes the MBREnable
-        /// column, named by the OPAL_TRUE token, with mbrstate. Each write uses a separate Admin1
+        /// column with mbrstate. Each write uses a separate Admin1
         /// session, and a failure in the first write stops before MBREnable is touched.
         /// </summary>
         public int setMBREnable(bool mbrstate, string Admin1Password)
@@ -757,7 +757,7 @@ namespace CYSARIA.IA.COM
             if (mbrstate)
             {
                 errCode = this.setLockingSPvalue(Data.OPAL_UID.OPAL_MBRCONTROL,
-                    Data.OPAL_TOKEN.OPAL_TRUE, Data.OPAL_TOKEN.OPAL_TRUE, Admin1Password, null);
+                    Data.OPAL_TOKEN.MBRENABLE, Data.OPAL_TOKEN.OPAL_TRUE, Admin1Password, null);
                 if (errCode != 0)
                 {
                     Console.WriteLine("Unable to set setMBREnable on");
@@ -768,7 +768,7 @@ namespace CYSARIA.IA.COM
             else
             {
                 errCode = this.setLockingSPvalue(Data.OPAL_UID.OPAL_MBRCONTROL,
-                    Data.OPAL_TOKEN.OPAL_TRUE, Data.OPAL_TOKEN.OPAL_FALSE, Admin1Password, null);
+                    Data.OPAL_TOKEN.MBRENABLE, Data.OPAL_TOKEN.OPAL_FALSE, Admin1Password, null);
                 if (errCode != 0)
                 {
                     Console.WriteLine("Unable to set setMBREnable off");
@@ -910,14 +910,13 @@ namespace CYSARIA.IA.COM
                         cmd.reset(Data.OPAL_UID.OPAL_MBR, Data.OPAL_METHOD.SET);
                         cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
                         cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
-                        // The offset is given under a name of the OPAL_FALSE token and the data
-                        // under a name of the OPAL_TRUE token.
-                        cmd.addToken(Data.OPAL_TOKEN.OPAL_FALSE);
+                        // The offset is given under the name WHERE and the data under VALUES.
+                        cmd.addToken(Data.OPAL_TOKEN.WHERE);
                         cmd.addToken((ulong)curLength);
                         cmd.addToken(Data.OPAL_TOKEN.ENDNAME);         // ENDNAME
 
                         cmd.addToken(Data.OPAL_TOKEN.STARTNAME);
-                        cmd.addToken(Data.OPAL_TOKEN.OPAL_TRUE);
+                        cmd.addToken(Data.OPAL_TOKEN.VALUES);
 
                         // The data is preceded by a hand-built header: 0xe2, then the length as
                         // three big-endian bytes. A length of 1900 gives e2 00 07 6c.
@@ -980,7 +979,7 @@ namespace CYSARIA.IA.COM
         /// <summary>
         /// Changes the password of a Locking SP user or admin. It authenticates as Admin1 with
         /// password, builds the target's UID with getAuth4User, hashes newpassword and writes it
-        /// under the OPAL_BOOLEAN_EXPR column, all in one session.
+        /// under the PIN column, all in one session.
         /// </summary>
         public int setPassword(string password, string userid, string newpassword)
         {
@@ -1011,7 +1010,7 @@ namespace CYSARIA.IA.COM
             // Unlike setSIDPassword, this method always hashes the new password.
             this.session.DtaHashPwd(newpassword, ref hashPwd);
 
-            errCode = this.setTable(userData, Data.OPAL_TOKEN.OPAL_BOOLEAN_EXPR, hashPwd);
+            errCode = this.setTable(userData, Data.OPAL_TOKEN.PIN, hashPwd);
             if(errCode != 0)
             {
                 Console.WriteLine("Unable to set user  " + userid + "  new password");
@@ -1222,7 +1221,7 @@ namespace CYSARIA.IA.COM
             cmd.changeInvokingUid(table);
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
-            cmd.addToken(Data.OPAL_TOKEN.OPAL_TRUE);       // true
+            cmd.addToken(Data.OPAL_TOKEN.VALUES);          // VALUES
             cmd.addToken(Data.OPAL_TOKEN.STARTLIST);       // STARTLIST
             cmd.addToken(Data.OPAL_TOKEN.STARTNAME);       // STARTNAME
             cmd.addToken(Data.OPAL_TOKEN.RANGESTART);

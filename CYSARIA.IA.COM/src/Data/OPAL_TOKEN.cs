@@ -7,11 +7,16 @@ namespace CYSARIA.IA.COM.Data
 {
     public enum OPAL_TOKEN : byte
     {
-        // Boolean values and column names
+        // Boolean values, parameter names and column names
         OPAL_FALSE = 0x00,
+        HOSTPROPERTIES = 0x00,
+        WHERE = 0x00,
         OPAL_TRUE = 0x01,
-        ENDROW = 0x02,
-        OPAL_BOOLEAN_EXPR = 0x03,
+        VALUES = 0x01,
+        MBRENABLE = 0x01,
+        MBRDONE = 0x02,
+        PIN = 0x03,
+        STARTCOLUMN = 0x03,
         RANGESTART = 0x03,
         ENDCOLUMN = 0x04,
         MAXRANGES = 0x04,
