@@ -74,13 +74,13 @@ namespace CYSARIA.IA.COM
         {
             // Builds a 9-byte token: one prefix byte, then the 8 UID bytes from the OPALUID row
             // indexed by the authority's byte value.
-            Byte[] challengeFormat = new byte[9];
-            challengeFormat[0] = 0xA8;
+            Byte[] authorityUid = new byte[9];
+            authorityUid[0] = 0xA8;
             for (Int32 i = 0; i < 8; i++)
             {
-                challengeFormat[i + 1] = OPALUID[(Byte)SignAuthority, i];
+                authorityUid[i + 1] = OPALUID[(Byte)SignAuthority, i];
             }
-            return this.start(SP, HostChallenge, challengeFormat);
+            return this.start(SP, HostChallenge, authorityUid);
         }
         public Int32 start(OPAL_UID SP, String HostChallenge, Byte[] SignAuthority)
         {

@@ -525,10 +525,10 @@ namespace CYSARIA.IA.COM
             int errCode = 0;
             byte[] table = new byte[9];
             DtaCommand cmd;
-            string s1;
-            string s2 = "";
-            string s3;
-            string s4;
+            string stateText;
+            string readText = "";
+            string separator;
+            string writeText;
 
             table[0] = 0xa8;
             for (int i = 0; i < 8; i++)
@@ -587,12 +587,12 @@ namespace CYSARIA.IA.COM
             this.session.DeleteSession();
             // Builds the message: enabled 3 prints "enabled ReadLocking , WriteLocking", while
             // enabled 2 prints "enabled" followed only by "WriteLocking".
-            s1 = (enabled==0) ? "disabled" : "enabled";
-            s2 = ((enabled & 1) > 0) ? "ReadLocking" : "";
-            s3 = (3 == enabled) ? "," : "";
-            s4 = ((enabled & 2) > 0) ? "WriteLocking" : "";
+            stateText = (enabled==0) ? "disabled" : "enabled";
+            readText = ((enabled & 1) > 0) ? "ReadLocking" : "";
+            separator = (3 == enabled) ? "," : "";
+            writeText = ((enabled & 2) > 0) ? "WriteLocking" : "";
 
-            Console.WriteLine(string.Format("LockingRange = {0}  {1} {2} {3} {4}", lockingrange, s1, s2, s3, s4));
+            Console.WriteLine(string.Format("LockingRange = {0}  {1} {2} {3} {4}", lockingrange, stateText, readText, separator, writeText));
 
             return 0;
         }
@@ -607,30 +607,31 @@ namespace CYSARIA.IA.COM
             bool lockonreset = false;
             Data.OPAL_TOKEN rdlocked = Data.OPAL_TOKEN.OPAL_FALSE;
             Data.OPAL_TOKEN wrlocked = Data.OPAL_TOKEN.OPAL_FALSE;
-            string s = "";
+            string stateText = "";
 
             switch (lockingstate)
             {
                 case 1:
                     rdlocked = wrlocked = Data.OPAL_TOKEN.OPAL_FALSE;
-                    s = "RW";
+                    stateText = "RW";
                     break;
-                // States 5 and 4 only set lockonreset: both locked tokens stay OPAL_FALSE and s
-                // stays empty, so the command writes ReadLocked false and leaves out WriteLocked.
+                // States 5 and 4 only set lockonreset: both locked tokens stay OPAL_FALSE and
+                // stateText stays empty, so the command writes ReadLocked false and leaves out
+                // WriteLocked.
                 case 5:
                     lockonreset = true;
                     break;
                 case 2:
                     rdlocked = Data.OPAL_TOKEN.OPAL_FALSE;
                     wrlocked = Data.OPAL_TOKEN.OPAL_TRUE;
-                    s = "RO";
+                    stateText = "RO";
                     break;
                 case 4:
                     lockonreset = true;
                     break;
                 case 3:
                     rdlocked = wrlocked = Data.OPAL_TOKEN.OPAL_TRUE;
-                    s = "LK";
+                    stateText = "LK";
                     break;
                 default:
                     Console.WriteLine("Invalid locking state for setLockingRange");
@@ -693,7 +694,7 @@ namespace CYSARIA.IA.COM
             }
             this.session.DeleteSession();
 
-            Console.WriteLine(string.Format("LockingRange {0}  set to  {1} ", lockingrange, s));
+            Console.WriteLine(string.Format("LockingRange {0}  set to  {1} ", lockingrange, stateText));
 
             return 0;
         }
