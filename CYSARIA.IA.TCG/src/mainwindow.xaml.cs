@@ -126,7 +126,7 @@ namespace CYSARIA.IA.TCG
         /// <summary>
         /// Last upload percentage read by the polling thread, truncated to an int.
         /// </summary>
-        int count = 0;  // Progress bar using
+        int uploadPercent = 0;  // Progress bar using
         /// <summary>
         /// Stop flag for the polling thread in doProgress: false while the upload runs, set true
         /// once the upload task has finished.
@@ -718,17 +718,17 @@ namespace CYSARIA.IA.TCG
             }
 
             // The combo index is compared with InitialSetupType values, with index 0 treated as
-            // ByRandomPasswd. The items must therefore stay in the order Initial Setup, Set SID
+            // InitialSetup. The items must therefore stay in the order Initial Setup, Set SID
             // Password, Set Admin Password.
             int setupType = ddlInitialSetupType.SelectedIndex;
 
             // actionName names the password in the validation messages: "SID" for type 1, "Admin"
             // for type 2, and empty for Initial Setup.
-            string actionName = setupType == (int)InitialSetupType.ByPSIDPasswd ? "SID" : (setupType == (int)InitialSetupType.ByATADriveSetup ? "Admin" : "");
+            string actionName = setupType == (int)InitialSetupType.SetSIDPassword ? "SID" : (setupType == (int)InitialSetupType.SetAdminPassword ? "Admin" : "");
             // Initial Setup skips validation because its boxes hold the fixed value. Lengths are
             // checked after trimming and at most 16 characters pass, so a 17-character password is
             // rejected.
-            if (!setupType.Equals((int)InitialSetupType.ByRandomPasswd))
+            if (!setupType.Equals((int)InitialSetupType.InitialSetup))
             {
                 if (String.IsNullOrEmpty(txtSidPwd.Password))
                 {
@@ -756,13 +756,13 @@ namespace CYSARIA.IA.TCG
             // confirms.
             switch (setupType)
             {
-                case (int)InitialSetupType.ByRandomPasswd:
+                case (int)InitialSetupType.InitialSetup:
                     actionName = "Caution! Selected disk start to initialize.";
                     break;
-                case (int)InitialSetupType.ByPSIDPasswd:
+                case (int)InitialSetupType.SetSIDPassword:
                     actionName = "Caution! Please backup your system before using this feature, forgot or lost your password, data cannot be recovered";
                     break;
-                case (int)InitialSetupType.ByATADriveSetup:
+                case (int)InitialSetupType.SetAdminPassword:
                     actionName = "Caution! Please backup your system before using this feature, forgot or lost your password, data cannot be recovered";
                     break;
             }
@@ -778,14 +778,14 @@ namespace CYSARIA.IA.TCG
                 opalBase.init(symbolicName);
                 switch (setupType)
                 {
-                    case (int)InitialSetupType.ByRandomPasswd:      // Inititial Setup ( take ownership by CYSARIA )
+                    case (int)InitialSetupType.InitialSetup:      // Inititial Setup ( take ownership by CYSARIA )
                         actionName = "Initial Setup";
                         initialpassword = txtSidPwd.Password.Trim();
                         // initialSetup receives the SID box text, which for this type is the fixed
                         // value set by the type handler.
                         lret = execute.initialSetup(initialpassword);
                         break;
-                    case (int)InitialSetupType.ByPSIDPasswd:    //  Enable SID New Password
+                    case (int)InitialSetupType.SetSIDPassword:    //  Enable SID New Password
                         initialpassword = txtSidPwd.Password.Trim();
                         sidpassword = txtNewSidPwd.Password.Trim();
                         actionName = "Set SID Password";
@@ -793,7 +793,7 @@ namespace CYSARIA.IA.TCG
                         // two flags are passed as true.
                         lret = execute.setSIDPassword(initialpassword, sidpassword, true, true);
                         break;
-                    case (int)InitialSetupType.ByATADriveSetup:   // Enable Admin1 Password and set MBR done
+                    case (int)InitialSetupType.SetAdminPassword:   // Enable Admin1 Password and set MBR done
                         initialpassword = txtSidPwd.Password.Trim();
 
                         admin1password = txtNewSidPwd.Password.Trim();
@@ -892,7 +892,7 @@ namespace CYSARIA.IA.TCG
                 case (int)RevertType.BySID:
                     actionName = "Remove OPAL setting (Caution!! All data might be erase if lockingrange is enable) ";
                     break;
-                case (int)RevertType.ByATADisable:
+                case (int)RevertType.ByAdmin1:
                     actionName = "Lockingrange will be disable and revert.";
                     break;
             }
@@ -924,7 +924,7 @@ namespace CYSARIA.IA.TCG
                         keepGlobalRangeKey = 0;
                         lastRC = execute.revertTPer(getpwd, sp_type, keepGlobalRangeKey);
                         break;
-                    case (int)RevertType.ByATADisable:   // Disable Locking Range and revert admin ( caution )
+                    case (int)RevertType.ByAdmin1:   // Disable Locking Range and revert admin ( caution )
                         getpwd = txtPsidPassword.Password.Trim();
                         // Three steps run in order, each only if the previous one returned 0:
                         // disable locking range 0, turn MBR enable off, then revert the Locking SP
@@ -1604,11 +1604,11 @@ namespace CYSARIA.IA.TCG
                         this.Dispatcher.Invoke(() =>
                         {
                             //Do UI related code here
-                            count = (int)execute.uploadPercentage;
-                            if (count > 1)
+                            uploadPercent = (int)execute.uploadPercentage;
+                            if (uploadPercent > 1)
                             {
-                                fileProgressBar.Value = count;
-                                txtTcgInfo.Text = "PBA image loading completed: " + count.ToString() + "%";
+                                fileProgressBar.Value = uploadPercent;
+                                txtTcgInfo.Text = "PBA image loading completed: " + uploadPercent.ToString() + "%";
                             }
                         });
                     }
@@ -1711,7 +1711,7 @@ namespace CYSARIA.IA.TCG
                 // Turning TcgSupported off and calling SetDefaultView greys every drive control.
                 // The disk list and Refresh are locked too, so the selected drive cannot change
                 // during the upload.
-                count = 0;
+                uploadPercent = 0;
                 fileProgressBar.Value = 0;
                 loadPercentage.Visibility = System.Windows.Visibility.Visible;
                 
@@ -1726,7 +1726,7 @@ namespace CYSARIA.IA.TCG
                 // on restores the state from before the upload.
                 TcgSupported = true;
                 SetDefaultView();
-                ddlInitialSetupType.SelectedIndex = 0;  // default = ByRandom
+                ddlInitialSetupType.SelectedIndex = 0;  // default = InitialSetup
                 ddlDiskList.IsEnabled = true;
                 btnRefresh.IsEnabled = true;
             }

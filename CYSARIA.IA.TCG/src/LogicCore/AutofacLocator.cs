@@ -28,20 +28,20 @@ namespace CYSARIA.IA.TCG.LogicCore
 
         public void Register()
         {
-            ContainerBuilder Container = new ContainerBuilder();
+            ContainerBuilder builder = new ContainerBuilder();
 
             Assembly asm = Assembly.GetExecutingAssembly();
 
-            RegisterByAssembly(asm, ref Container);
+            RegisterByAssembly(asm, ref builder);
 
             //讓此方法提供使用
-            Container.RegisterType<MsgDlg>().As<IShowContent>();
+            builder.RegisterType<MsgDlg>().As<IShowContent>();
             // After this build the registrations are fixed; MsgDlg uses Autofac's default
             // instance-per-dependency, so every Get<IShowContent>() returns a fresh dialog.
-            container = Container.Build();
+            container = builder.Build();
         }
 
-        public void RegisterByAssembly(Assembly asm, ref ContainerBuilder Container)
+        public void RegisterByAssembly(Assembly asm, ref ContainerBuilder builder)
         {
             foreach (var type in asm.GetTypes())
             {
@@ -54,7 +54,7 @@ namespace CYSARIA.IA.TCG.LogicCore
                     // the registration name is the class name, for example MainViewDlg.
                     Type interfaceType = type.GetInterfaces().FirstOrDefault();
                     if (interfaceType != null)
-                        Container.RegisterType(type).Named(type.Name, interfaceType);
+                        builder.RegisterType(type).Named(type.Name, interfaceType);
                 }
             }
         }

@@ -6,8 +6,8 @@ namespace CYSARIA.IA.TCG.LogicCore.View
 {
     public enum InitialSetupType
     {
-        ByRandomPasswd = 0,
-        ByPSIDPasswd = 1,
-        ByATADriveSetup = 2,
+        InitialSetup = 0,
+        SetSIDPassword = 1,
+        SetAdminPassword = 2,
     }
 }

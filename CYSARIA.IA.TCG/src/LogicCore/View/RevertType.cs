@@ -7,6 +7,6 @@ namespace CYSARIA.IA.TCG.LogicCore.View
     {
         ByPSID = 0,
         BySID = 1,
-        ByATADisable = 2,
+        ByAdmin1 = 2,
     }
 }
