@@ -629,13 +629,13 @@ namespace CYSARIA.IA.TCG
         {
             // Pressing Show copies both passwords into the overlay text blocks and shows them in
             // place of the password boxes; the Up handler swaps them back on release.
-            txtSidPwdPeak.Text = txtSidPwd.Password;
-            txtNewSidPwdPeak.Text = txtNewSidPwd.Password;
+            txtSidPwdPeek.Text = txtSidPwd.Password;
+            txtNewSidPwdPeek.Text = txtNewSidPwd.Password;
 
-            txtSidPwdPeak.Visibility = System.Windows.Visibility.Visible;
+            txtSidPwdPeek.Visibility = System.Windows.Visibility.Visible;
             txtSidPwd.Visibility = System.Windows.Visibility.Hidden;
 
-            txtNewSidPwdPeak.Visibility = System.Windows.Visibility.Visible;
+            txtNewSidPwdPeek.Visibility = System.Windows.Visibility.Visible;
             txtNewSidPwd.Visibility = System.Windows.Visibility.Hidden;
         }
 
@@ -648,13 +648,13 @@ namespace CYSARIA.IA.TCG
         {
             // The copy is refreshed on release as well, so the hidden overlays hold the last typed
             // values.
-            txtSidPwdPeak.Text = txtSidPwd.Password;
-            txtNewSidPwdPeak.Text = txtNewSidPwd.Password;
+            txtSidPwdPeek.Text = txtSidPwd.Password;
+            txtNewSidPwdPeek.Text = txtNewSidPwd.Password;
 
-            txtSidPwdPeak.Visibility = System.Windows.Visibility.Hidden;
+            txtSidPwdPeek.Visibility = System.Windows.Visibility.Hidden;
             txtSidPwd.Visibility = System.Windows.Visibility.Visible;
 
-            txtNewSidPwdPeak.Visibility = System.Windows.Visibility.Hidden;
+            txtNewSidPwdPeek.Visibility = System.Windows.Visibility.Hidden;
             txtNewSidPwd.Visibility = System.Windows.Visibility.Visible;
         }
 
@@ -838,16 +838,16 @@ namespace CYSARIA.IA.TCG
         {
             // Same peek pattern as the SID boxes: the password is copied into the overlay block,
             // which is shown while the button is held.
-            txtPsidPasswordPeak.Text = txtPsidPassword.Password;
+            txtPsidPasswordPeek.Text = txtPsidPassword.Password;
             txtPsidPassword.Visibility = System.Windows.Visibility.Hidden;
-            txtPsidPasswordPeak.Visibility = System.Windows.Visibility.Visible;
+            txtPsidPasswordPeek.Visibility = System.Windows.Visibility.Visible;
         }
 
         private void btnShowPsid_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            txtPsidPasswordPeak.Text = txtPsidPassword.Password;
+            txtPsidPasswordPeek.Text = txtPsidPassword.Password;
             txtPsidPassword.Visibility = System.Windows.Visibility.Visible;
-            txtPsidPasswordPeak.Visibility = System.Windows.Visibility.Hidden;
+            txtPsidPasswordPeek.Visibility = System.Windows.Visibility.Hidden;
         }
 
         private void ddlRevertType_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

@@ -65,15 +65,15 @@ namespace CYSARIA.IA.TCG.View
         /// </summary>
         private void btnShow_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            txtAdmin1PasswordPeak.Text = txtAdmin1Password.Password;
-            txtAdmin1PasswordPeak.Visibility = Visibility.Visible;
+            txtAdmin1PasswordPeek.Text = txtAdmin1Password.Password;
+            txtAdmin1PasswordPeek.Visibility = Visibility.Visible;
             txtAdmin1Password.Visibility = Visibility.Hidden;
         }
 
         private void btnShow_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            txtAdmin1PasswordPeak.Text = txtAdmin1Password.Password;
-            txtAdmin1PasswordPeak.Visibility = Visibility.Hidden;
+            txtAdmin1PasswordPeek.Text = txtAdmin1Password.Password;
+            txtAdmin1PasswordPeek.Visibility = Visibility.Hidden;
             txtAdmin1Password.Visibility = Visibility.Visible;
         }
     }
