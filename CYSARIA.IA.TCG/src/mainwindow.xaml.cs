@@ -301,7 +301,7 @@ namespace CYSARIA.IA.TCG
 
                 ////  PBA
                 txtPbaImage.IsEnabled = false;
-                btnLoadPBA.IsEnabled = false;
+                btnBrowsePba.IsEnabled = false;
                 btnPbaLoad.IsEnabled = false;
                 btnPbaUnload.IsEnabled = false;
 
@@ -317,7 +317,7 @@ namespace CYSARIA.IA.TCG
                 btnRangeEnable.Background = DISABLE_BRUSH;
                 btnRangeDisable.Background = DISABLE_BRUSH;
 
-                btnLoadPBA.Background = DISABLE_BRUSH;
+                btnBrowsePba.Background = DISABLE_BRUSH;
                 btnPbaLoad.Background = DISABLE_BRUSH;
                 btnPbaUnload.Background = DISABLE_BRUSH;
 
@@ -378,7 +378,7 @@ namespace CYSARIA.IA.TCG
 
                 /////  PBA
                 txtPbaImage.IsEnabled = TcgSupported;
-                btnLoadPBA.IsEnabled = TcgSupported;
+                btnBrowsePba.IsEnabled = TcgSupported;
                 btnPbaLoad.IsEnabled = TcgSupported;
                 btnPbaUnload.IsEnabled = TcgSupported;
 
@@ -399,7 +399,7 @@ namespace CYSARIA.IA.TCG
                     btnRangeEnable.Background = NORMAL_BRUSH;
                     btnRangeDisable.Background = NORMAL_BRUSH;
 
-                    btnLoadPBA.Background = NORMAL_BRUSH;
+                    btnBrowsePba.Background = NORMAL_BRUSH;
                     btnPbaLoad.Background = NORMAL_BRUSH;
                     btnPbaUnload.Background = NORMAL_BRUSH;
 
@@ -418,7 +418,7 @@ namespace CYSARIA.IA.TCG
                     btnRangeEnable.Background = DISABLE_BRUSH;
                     btnRangeDisable.Background = DISABLE_BRUSH;
 
-                    btnLoadPBA.Background = DISABLE_BRUSH;
+                    btnBrowsePba.Background = DISABLE_BRUSH;
                     btnPbaLoad.Background = DISABLE_BRUSH;
                     btnPbaUnload.Background = DISABLE_BRUSH;
 
@@ -444,8 +444,8 @@ namespace CYSARIA.IA.TCG
                 if (PnpDevId.ToUpper().Contains("NVME") || PnpDevId.ToUpper().Contains("PROD_EC700G") || PnpDevId.ToUpper().Contains("PROD_SE760") || PnpDevId.ToUpper().Contains("REALTEK") || PnpDevId.ToUpper().Contains("JM583"))
                 {
                     txtPbaImage.IsEnabled = false;
-                    btnLoadPBA.Background = DISABLE_BRUSH;
-                    btnLoadPBA.IsEnabled = false;
+                    btnBrowsePba.Background = DISABLE_BRUSH;
+                    btnBrowsePba.IsEnabled = false;
                     btnPbaLoad.IsEnabled = false;
                     btnPbaLoad.Background = DISABLE_BRUSH;
                     btnPbaUnload.IsEnabled = false;
@@ -1480,11 +1480,11 @@ namespace CYSARIA.IA.TCG
         }
 
         /// <summary>
-        /// Load PBA Image
+        /// Browse for the PBA Image
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void btnLoadPBA_Click(object sender, RoutedEventArgs e)
+        private void btnBrowsePba_Click(object sender, RoutedEventArgs e)
         {
             // Search PBA Image file
             string selectedFile = "";
