@@ -8,7 +8,6 @@
 using CYSARIA.IA.TCG.LogicCore;
 using CYSARIA.IA.TCG.ViewModel.Base;
 using GalaSoft.MvvmLight.Messaging;
-using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -73,17 +72,9 @@ namespace CYSARIA.IA.TCG.ViewModel.ViewDlg
 
         public override Task<bool> ShowDialog(DialogOpenedEventHandler openedEventHandler = null, DialogClosingEventHandler closingEventHandler = null)
         {
-            try
-            {
-                // Window.ShowDialog runs a modal loop and returns only after the window closes, so
-                // the task returned below is already complete.
-                GetDialogWindow().ShowDialog();
-            }
-            catch (Exception)
-            {
-                // A bare throw rethrows with the original stack trace.
-                throw;
-            }
+            // Window.ShowDialog runs a modal loop and returns only after the window closes, so the
+            // task returned below is already complete.
+            GetDialogWindow().ShowDialog();
             return Task.FromResult(true);
         }
 
