@@ -1,7 +1,7 @@
 /*
- * One-byte tokens: the control tokens of the stream, the tiny atoms that name columns and carry
- * booleans, and the kinds DtaResponse.tokenIs reports for an atom. A value is sent as its byte, so
- * several names share a value where the spec gives two columns the same number.
+ * One-byte tokens: the control tokens of the stream, the tiny atoms that name parameters and
+ * columns and carry booleans, and the kinds DtaResponse.tokenIs reports for an atom. A value is
+ * sent as its byte, so several names share a value where the spec numbers them alike.
  */
 namespace CYSARIA.IA.COM.Data
 {
